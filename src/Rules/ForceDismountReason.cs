@@ -1,0 +1,13 @@
+/*
+ * Forced-dismount causes, with None meaning no forced dismount.
+ */
+namespace Riding.Rules
+{
+    public enum ForceDismountReason
+    {
+        None,
+        ManipulationZero,
+        MountDowned,
+        MountDead
+    }
+}

@@ -1,0 +1,21 @@
+/*
+ * Chooses a lead command from a snapshot: a bonded mount always yields LeadMine, otherwise a
+ * qualified target yields ForceAttack and anything else ForceMove.
+ */
+namespace Riding.Rules
+{
+    public static class LeadCommandService
+    {
+        public static LeadCommandKind ResolveCommand(LeadCommandSnapshot snapshot)
+        {
+            if (snapshot.HasBondedMount)
+            {
+                return LeadCommandKind.LeadMine;
+            }
+
+            return snapshot.TargetQualified
+                ? LeadCommandKind.ForceAttack
+                : LeadCommandKind.ForceMove;
+        }
+    }
+}
