@@ -15,7 +15,7 @@ namespace Riding.Debug
         /// Missing names, state or reason print as "-", so the key=value layout stays fixed. The
         /// labels are in Chinese.
         /// </summary>
-        public static string Format(string eventName, string? riderName, string? mountName, string? state, string? reason)
+        public static string Format(string eventName, string? riderName, string? mountName, string? state, string? reason = null)
         {
             return $"[骑乘] 事件={eventName} 骑手={riderName ?? "-"} 坐骑={mountName ?? "-"} 状态={state ?? "-"} 原因={reason ?? "-"}";
         }
@@ -61,7 +61,7 @@ namespace Riding.Debug
             return currentTick - lastLoggedTick >= throttleInterval;
         }
 
-        public static void Message(string eventName, string? riderName, string? mountName, string? state, string? reason)
+        public static void Message(string eventName, string? riderName, string? mountName, string? state, string? reason = null)
         {
             if (!RidingMod.Settings.Data.EnableDebugLogging)
             {

@@ -26,8 +26,8 @@ namespace Riding.Game
             }
 
             return mountCanReachImmediate
-                ? MountedMeleeAssistAction.AssistAttack
-                : MountedMeleeAssistAction.PursueTarget;
+                ? MountedMeleeAssistAction.Strike
+                : MountedMeleeAssistAction.Pursue;
         }
 
         /// <summary>

@@ -630,9 +630,9 @@ namespace Riding.Game
             }
 
             if (MountedCommandService.ShouldBlockMountAutonomousMove(
-                riderAlreadyMounted: true,
-                jobForced: jobs.curJob.playerForced,
-                classification: classification))
+                mountMounted: true,
+                playerForced: jobs.curJob.playerForced,
+                kind: classification))
             {
                 jobs.EndCurrentJob(JobCondition.InterruptForced, startNewJob: false);
                 mount.pather?.StopDead();
@@ -858,18 +858,18 @@ namespace Riding.Game
                 riderAutonomousMove ? "AutonomousMove" : "Mounted",
                 pathDiverged ? "Diverged" : "Periodic",
                 new RidingMovementDebugSnapshot(
-                    riderJob: riderJobDef,
-                    mountJob: mountJobDef,
-                    riderMoving: riderMoving,
-                    mountMoving: mountMoving,
-                    riderDestination: riderDestinationText,
-                    mountDestination: mountDestinationText,
-                    riderPosition: ride.Rider.Position.ToString(),
-                    mountPosition: ride.Mount.Position.ToString(),
-                    riderNextCell: riderPather?.nextCell.ToString() ?? "-",
-                    mountNextCell: mountPather?.nextCell.ToString() ?? "-",
-                    riderRotation: ride.Rider.Rotation.ToString(),
-                    mountRotation: ride.Mount.Rotation.ToString()));
+                    RiderJob: riderJobDef,
+                    MountJob: mountJobDef,
+                    RiderMoving: riderMoving,
+                    MountMoving: mountMoving,
+                    RiderDestination: riderDestinationText,
+                    MountDestination: mountDestinationText,
+                    RiderPosition: ride.Rider.Position.ToString(),
+                    MountPosition: ride.Mount.Position.ToString(),
+                    RiderNextCell: riderPather?.nextCell.ToString() ?? "-",
+                    MountNextCell: mountPather?.nextCell.ToString() ?? "-",
+                    RiderRotation: ride.Rider.Rotation.ToString(),
+                    MountRotation: ride.Mount.Rotation.ToString()));
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
- * Job driver that ends the pawn's ride in one toil, passing EndRide the flag to return the mount
- * by skyfaller; it reserves nothing beforehand.
+ * Job driver that ends the pawn's ride in one toil, passing EndRide the flag to place the rider
+ * near the mount; it reserves nothing beforehand.
  */
 using System.Collections.Generic;
 using Verse.AI;
@@ -19,7 +19,7 @@ public sealed class JobDriver_Dismount : JobDriver
     {
         yield return Toils_General.Do(delegate
         {
-            RidingGameComponent.Instance.EndRide(pawn, returnMountToSkyfaller: true);
+            RidingGameComponent.Instance.EndRide(pawn, placeRiderNearMount: true);
         });
     }
 }

@@ -36,7 +36,7 @@ namespace Riding.Jobs
                 }
 
                 RidingGameComponent.Instance.StartRide(pawn, mount);
-                RidingGameComponent.Instance.EndLead(pawn, restoreFollow: true);
+                RidingGameComponent.Instance.EndLead(pawn, stopMountJob: true);
             });
         }
     }

@@ -288,11 +288,11 @@ namespace Riding.Jobs
                 rider.pather?.StopDead();
                 // Rider and mount buffs are checked separately, so either, both or neither may
                 // apply.
-                if (MountedCombatStateService.ShouldApplyPostChargeSpeedBuff(isMount: false))
+                if (MountedCombatStateService.ShouldApplyPostChargeSpeedBuff(applyToMount: false))
                 {
                     MountedCombatStateService.ApplyPostChargeSpeedBuff(rider);
                 }
-                if (MountedCombatStateService.ShouldApplyPostChargeSpeedBuff(isMount: true))
+                if (MountedCombatStateService.ShouldApplyPostChargeSpeedBuff(applyToMount: true))
                 {
                     MountedCombatStateService.ApplyPostChargeSpeedBuffToMount(mount);
                 }

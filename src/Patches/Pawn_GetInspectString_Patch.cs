@@ -43,8 +43,8 @@ public static class Pawn_GetInspectString_Patch
                     mount?.LabelShort,
                     ride?.Mount?.LabelShort,
                     lead?.Mount?.LabelShort,
-                    isMounted: false,
-                    chargeStatusLabel: chargeStatus));
+                    TemporaryUse: false,
+                    ChargeStatus: chargeStatus));
         }
         else if (rider != null || ride?.Mount == __instance || lead?.Mount == __instance)
         {
@@ -55,8 +55,8 @@ public static class Pawn_GetInspectString_Patch
                     rider == null ? null : "主人：" + rider.LabelShort,
                     ride?.Rider == null ? null : "骑手：" + ride.Rider.LabelShort,
                     lead?.Leader == null ? null : "牵引者：" + lead.Leader.LabelShort,
-                    isMounted: false,
-                    chargeStatusLabel: chargeStatus));
+                    TemporaryUse: false,
+                    ChargeStatus: chargeStatus));
         }
         else
         {

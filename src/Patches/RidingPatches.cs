@@ -151,8 +151,8 @@ public static class Pawn_JobTracker_StartJob_Patch
             // A Wait_Combat job for a mount is judged together with the mount's drafted state; a
             // rejection cancels the job.
             if (MountedCommandService.ShouldRejectMountCombatWait(
-                isMounted: true,
-                isDrafted: pawn.drafter?.Drafted == true,
+                mountMounted: true,
+                mountDrafted: pawn.drafter?.Drafted == true,
                 isWaitCombatJob: newJob.def == JobDefOf.Wait_Combat))
             {
                 return false;
@@ -161,9 +161,9 @@ public static class Pawn_JobTracker_StartJob_Patch
             // Jobs the player did not force are checked against the job kind, so the mount's own
             // autonomous jobs can be refused while it is ridden.
             if (MountedCommandService.ShouldBlockMountAutonomousMove(
-                isMounted: true,
-                isPlayerForced: newJob.playerForced,
-                orderedJobKind: orderedJobKind))
+                mountMounted: true,
+                playerForced: newJob.playerForced,
+                kind: orderedJobKind))
             {
                 return false;
             }
@@ -173,7 +173,7 @@ public static class Pawn_JobTracker_StartJob_Patch
         // the job itself still starts.
         if (asRider != null && MountedOrderProxyService.Resolve(orderedJobKind).AutoDismountFirst)
         {
-            comp.EndRide(pawn, returnMountToSkyfaller: true);
+            comp.EndRide(pawn, placeRiderNearMount: true);
         }
 
         // Ends the ride when the rider is about to sleep, with the drafted state passed in; the
@@ -182,14 +182,14 @@ public static class Pawn_JobTracker_StartJob_Patch
             pawn.drafter?.Drafted == true,
             isSleepJob))
         {
-            comp.EndRide(pawn, returnMountToSkyfaller: true);
+            comp.EndRide(pawn, placeRiderNearMount: true);
         }
 
         // When the mount starts a sleep job, the ride is ended through its rider, since EndRide is
         // called with the rider pawn.
         if (asMount?.Rider != null && RidingGameComponent.IsSleepJobDefName(newJob.def.defName))
         {
-            comp.EndRide(asMount.Rider, returnMountToSkyfaller: true);
+            comp.EndRide(asMount.Rider, placeRiderNearMount: true);
         }
 
         return true;
@@ -291,8 +291,8 @@ public static class Pawn_JobTracker_TryTakeOrderedJob_Patch
         // Sleep orders are refused for either partner while the rider is drafted.
         if (orderedJobKind == OrderedJobKind.Sleep && RidingGameComponent.ShouldBlockSleepJobForDraftedOwner(
             rider.drafter?.Drafted == true,
-            requestForcesSleep: true,
-            isRelatedToDraftedOwner: true))
+            sleepJob: true,
+            relatedToOwner: true))
         {
             return false;
         }
@@ -307,7 +307,7 @@ public static class Pawn_JobTracker_TryTakeOrderedJob_Patch
                 mount.LabelShort,
                 "DismountBeforeJob",
                 job.def.defName);
-            comp.EndRide(rider, returnMountToSkyfaller: true);
+            comp.EndRide(rider, placeRiderNearMount: true);
             return true;
         }
 
@@ -747,7 +747,7 @@ public static class Verb_LaunchProjectile_TryCastShot_Patch
         TweenedPosField(tweener) = MountedShotOriginService.ResolveShotOrigin(
             tweener.TweenedPos,
             mountedDrawLoc,
-            shootingDrivingMount: true);
+            riderMounted: true);
     }
 
     public static void Postfix(Verb_LaunchProjectile __instance, MountedShotOriginState __state)

@@ -55,7 +55,7 @@ public static class RidingDrawUtility
         var tuning = settings.GetTuningFor(mount.def.defName);
         // The same tuning object fills both tuning parameters, so the resolver sees identical
         // values in each.
-        var result = RiderRenderAnchorService.Resolve(baseline, tuning, tuning, upright: true);
+        var result = RiderRenderAnchorService.Resolve(baseline, tuning, tuning, hasAnimalOverride: true);
         var worldOffset = LocalOffsetToWorld(mount.Rotation, result.Horizontal, result.Forward);
         // With no apparel tracker or worn list, the count is zero and is treated as no visible
         // armor.

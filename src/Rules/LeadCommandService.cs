@@ -14,8 +14,8 @@ namespace Riding.Rules
             }
 
             return snapshot.TargetQualified
-                ? LeadCommandKind.ForceAttack
-                : LeadCommandKind.ForceMove;
+                ? LeadCommandKind.LeadTarget
+                : LeadCommandKind.None;
         }
     }
 }

@@ -11,6 +11,9 @@ namespace Riding.Rules
         Haul,
         Sleep,
         Tend,
-        Other
+        Other,
+        Follow,
+        Guard,
+        Draft
     }
 }

@@ -16,7 +16,7 @@ namespace Riding.UI
             }
 
             return snapshot.TargetQualified
-                ? RidingCommandLabel.LeadSpecific
+                ? RidingCommandLabel.LeadTarget
                 : RidingCommandLabel.None;
         }
     }

@@ -6,7 +6,6 @@ using RimWorld;
 using UnityEngine;
 using Verse;
 using Verse.AI.Group;
-using Riding.Bonding;
 using Riding.Game;
 using Riding.Settings;
 

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Text;
-using Riding.Bonding;
 using Riding.Game;
 using Riding.Rules;
 using Riding.Settings;

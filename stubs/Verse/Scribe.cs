@@ -247,6 +247,13 @@ namespace Verse
             list = items;
         }
 
+        public static void Look<T>(ref HashSet<T> set, string label, LookMode lookMode = LookMode.Undefined)
+        {
+            var list = set?.ToList();
+            Look(ref list, label, lookMode);
+            if (Scribe.mode == LoadSaveMode.LoadingVars) set = list == null ? null : new HashSet<T>(list);
+        }
+
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode = LookMode.Undefined, LookMode valueLookMode = LookMode.Undefined)
         {
             if (keyLookMode == LookMode.Undefined) keyLookMode = DefaultMode(typeof(K));
