@@ -1,7 +1,9 @@
 // Test helper: plays the host's part once per run (loads the mod folder as the game does), then
 // starts a fresh game with a map for each test, and spawns pawns made by the host's generator.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Riding;
 using RimWorld;
 using Verse;
@@ -56,4 +58,17 @@ public static class Host
     }
 
     public static void Ticks(int count) => Find.TickManager.DoTicks(count);
+
+    /// <summary>The entries of the right-click menu for the selected pawn at a cell.</summary>
+    public static List<FloatMenuOption> RightClick(Pawn selected, IntVec3 cell)
+    {
+        var pawns = new List<Pawn> { selected };
+        var click = cell.ToVector3Shifted();
+        return FloatMenuMakerMap.GetOptions(pawns, click, new FloatMenuContext(pawns, click, selected.Map));
+    }
+
+    public static Command Gizmo(Pawn pawn, string label) =>
+        pawn.GetGizmos().OfType<Command>().FirstOrDefault(c => c.defaultLabel == label);
+
+    public static void Click(Pawn pawn, string label) => Gizmo(pawn, label).ProcessInput(UnityEngine.Event.current);
 }

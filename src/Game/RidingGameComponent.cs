@@ -479,6 +479,25 @@ namespace Riding.Game
         }
 
         /// <summary>
+        /// Each tick, every ride's mount is kept from acting on its own and the ride's movement is
+        /// logged when the debug setting asks for it; every led mount is sent after its leader.
+        /// </summary>
+        public override void GameComponentTick()
+        {
+            foreach (var ride in rides.ToList())
+            {
+                if (ride.Rider == null || ride.Mount == null) continue;
+                SuppressMountedAutonomy(ride.Rider, ride.Mount);
+                LogRideMovementDebug(ride, ride.Rider.pather?.Moving == true && ride.Rider.jobs?.curJob?.playerForced != true);
+            }
+
+            foreach (var lead in leads.ToList())
+            {
+                MountedLifecycleService.TryRefreshLeadNow(lead.Mount);
+            }
+        }
+
+        /// <summary>
         /// The index is built from the loaded lists before the cleanup. The cleanup removes broken
         /// entries and rebuilds the index again, and only then does the lifecycle service restore
         /// its runtime state from the remaining sessions.

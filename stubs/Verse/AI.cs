@@ -92,6 +92,11 @@ namespace Verse.AI
         {
             var toil = new Toil { debugName = "GotoThing", defaultCompleteMode = ToilCompleteMode.PatherArrival };
             toil.initAction = () => toil.actor.pather.StartPath(toil.actor.jobs.curJob.GetTarget(ind), peMode);
+            // A pawn carried onto its target (not by its own pather) has arrived as well.
+            toil.tickAction = () =>
+            {
+                if (!toil.actor.pather.Moving && PathFinder.IsArrived(toil.actor.Position, toil.actor.jobs.curJob.GetTarget(ind), peMode)) toil.actor.jobs.curDriver.ReadyForNextToil();
+            };
             return toil;
         }
 
