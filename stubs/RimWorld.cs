@@ -372,13 +372,20 @@ namespace RimWorld
 
     public class IncidentWorker_Raid
     {
-        /// <summary>Makes the raid's people: one of the faction per 40 points, at least one.</summary>
+        /// <summary>Makes the raid's people, one of the faction per 40 points (at least one), each
+        /// with a sword, and has them arrive at the middle of the map's south edge.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryGenerateRaidInfo(IncidentParms parms, out List<Pawn> pawns, bool debugTest = false)
         {
             var kind = DefDatabase<PawnKindDef>.GetNamed("Human");
+            var map = (Map)parms.target;
             var count = Math.Max(1, (int)(parms.points / kind.combatPower));
             pawns = Enumerable.Range(0, count).Select(_ => PawnGenerator.GeneratePawn(kind, parms.faction)).ToList();
+            foreach (var pawn in pawns)
+            {
+                pawn.equipment.AddEquipment(new ThingWithComps { def = DefDatabase<ThingDef>.GetNamed("MeleeWeapon_LongSword") });
+                GenSpawn.Spawn(pawn, CellFinder.RandomSpawnCellForPawnNear(new IntVec3(map.Size / 2, 0, 1), map), map);
+            }
             return true;
         }
     }

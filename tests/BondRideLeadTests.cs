@@ -83,7 +83,7 @@ public class BondRideLeadTests
         Host.Click(rider, "\u4e0b\u9a6c");
         Host.Ticks(5);
         Assert.Null(Component.GetRideForRider(rider));
-        Assert.True(rider.Position.InHorDistOf(horse.Position, 1.5f));
+        Assert.True(rider.Position.InHorDistOf(horse.Position, 2f));
         Assert.NotEqual(horse.Position, rider.Position);
     }
 

@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.Linq;
+using Riding.Defs;
+using Riding.Game;
+using Riding.Rules;
+using RimWorld;
+using Verse;
+using Verse.AI;
+using Xunit;
+
+namespace Riding.Tests;
+
+public class CavalryTests
+{
+    private const string ChargeLabel = "\u51b2\u950b";
+    private static RidingGameComponent Component => RidingGameComponent.Instance;
+
+    private static Pawn MountedRider(Map map, int x, int z, Faction faction = null)
+    {
+        var rider = Host.Spawn(map, "Human", x, z, faction);
+        var horse = Host.Spawn(map, "Horse", x, z, faction);
+        if (faction == null || faction.IsPlayer) Component.StartRide(rider, horse);
+        var sword = new ThingWithComps { def = DefDatabase<ThingDef>.GetNamed("MeleeWeapon_LongSword") };
+        rider.equipment.AddEquipment(sword);
+        return rider;
+    }
+
+    private static bool HasHediff(Pawn pawn, string defName) => pawn.health.hediffSet.hediffs.Any(h => h.def.defName == defName);
+
+    [Fact]
+    public void Job13_ChargeGizmoPreviewsChargesAndHitsPawnsOnPath()
+    {
+        var map = Host.NewGame(80);
+        var rider = MountedRider(map, 5, 40);
+        rider.drafter.Drafted = true;
+        var enemy = Host.Spawn(map, "Human", 15, 40, Find.FactionManager.FirstHostile);
+        Find.Selector.SelectedPawns.Add(rider);
+
+        Host.Click(rider, ChargeLabel);
+        CellRenderer.Cells.Clear();
+        Find.Targeter.TargeterUpdate(new IntVec3(35, 0, 40));
+        Assert.NotEmpty(CellRenderer.Cells);
+        Find.Targeter.Complete(new IntVec3(35, 0, 40));
+        Assert.Equal(JobDefOf_Riding.Riding_MountedCharge, rider.jobs.curJob?.def);
+        Host.Ticks(400);
+
+        Assert.True(enemy.HitPoints < 100 || enemy.Dead);
+        Assert.True(Component.IsChargeOnCooldown(rider));
+        Assert.True(Host.Gizmo(rider, ChargeLabel).disabled);
+        Assert.True(rider.health.hediffSet.hediffs.Any(h => h.def.defName.StartsWith("Riding_")));
+    }
+
+    [Fact]
+    public void Job13_TargetOutOfRangeIsRefusedWithMessage()
+    {
+        var map = Host.NewGame(80);
+        var rider = MountedRider(map, 5, 40);
+        rider.drafter.Drafted = true;
+        Find.Selector.SelectedPawns.Add(rider);
+        Host.Click(rider, ChargeLabel);
+        Find.Targeter.Complete(new IntVec3(10, 0, 40));
+        Assert.NotEqual(JobDefOf_Riding.Riding_MountedCharge, rider.jobs.curJob?.def);
+        Assert.NotEmpty(Messages.Shown);
+    }
+
+    [Fact]
+    public void Job14_MountedCombatAndFormationStates()
+    {
+        var map = Host.NewGame(60);
+        var riders = new List<Pawn> { MountedRider(map, 10, 10), MountedRider(map, 11, 10), MountedRider(map, 12, 10) };
+        foreach (var rider in riders) Component.UpdateMountedCombatStatesNow(rider);
+        Assert.True(HasHediff(riders[0], "Riding_MountedCombat"));
+        Assert.True(HasHediff(riders[0], "Riding_CavalryFormation"));
+
+        Component.EndRide(riders[1]);
+        Component.EndRide(riders[2]);
+        Component.UpdateMountedCombatStatesNow(riders[0]);
+        Assert.False(HasHediff(riders[0], "Riding_CavalryFormation"));
+        Assert.False(HasHediff(riders[1], "Riding_MountedCombat"));
+    }
+
+    [Fact]
+    public void Job14_ShotLeavesFromMountedPosition()
+    {
+        var map = Host.NewGame();
+        var rider = MountedRider(map, 10, 10);
+        var verb = new Verb_LaunchProjectile { caster = rider, verbProps = new VerbProperties() };
+        verb.TryCastShot();
+        Assert.NotEqual(rider.Position.ToVector3Shifted(), verb.lastShotOrigin);
+    }
+
+    [Fact]
+    public void Job15_RaidersArriveMountedOnAnimals()
+    {
+        var map = Host.NewGame(60);
+        var parms = new IncidentParms { target = map, faction = Find.FactionManager.FirstHostile, points = 200f };
+        Assert.True(new IncidentWorker_Raid().TryGenerateRaidInfo(parms, out var pawns));
+        Assert.Contains(pawns, p => Component.GetRideForRider(p)?.Mount.RaceProps.Animal == true);
+    }
+
+    [Fact]
+    public void Job15_EnemyRiderPursuesThenChargesColonist()
+    {
+        var map = Host.NewGame(80);
+        var colonist = Host.Spawn(map, "Human", 40, 45);
+        var raider = MountedRider(map, 40, 10, Find.FactionManager.FirstHostile);
+        MountedRaidCavalryService.StartEnemyRide(raider, map.mapPawns.AllPawns.First(p => p.RaceProps.Animal));
+        Assert.NotNull(Component.GetRideForRider(raider));
+
+        // The raid's AI sets the raider on the colonist: on cooldown its mount pursues, then it charges.
+        raider.mindState.enemyTarget = colonist;
+        raider.jobs.StartJob(JobMaker.MakeJob(JobDefOf.AttackMelee, colonist));
+        var mount = Component.GetRideForRider(raider).Mount;
+        Assert.Equal(JobDefOf.Goto, mount.jobs.curJob?.def);
+        Assert.Same(colonist, mount.jobs.curJob.targetA.Thing);
+        mount.jobs.EndCurrentJob(JobCondition.InterruptForced);
+        raider.jobs.EndCurrentJob(JobCondition.InterruptForced);
+        Host.Ticks(MountedRaidCavalryService.ResolveEnemyInitialChargeCooldownTicks());
+        // Each attack order rolls the charge chance once.
+        for (var order = 0; order < 30 && raider.jobs.curJob?.def != JobDefOf_Riding.Riding_MountedCharge; order++)
+        {
+            raider.jobs.StartJob(JobMaker.MakeJob(JobDefOf.AttackMelee, colonist));
+        }
+        Assert.Equal(JobDefOf_Riding.Riding_MountedCharge, raider.jobs.curJob?.def);
+        Assert.Same(colonist, raider.jobs.curJob.targetA.Thing);
+    }
+}
