@@ -218,8 +218,8 @@ namespace Riding
                         def.race?.Animal == true,
                         def.race?.IsMechanoid == true,
                         def.thingClass == typeof(Corpse),
-                        def.category == ThingCategory.Plant,
-                        def.category == ThingCategory.Pawn,
+                        def.category == ThingCategory.Building,
+                        def.category == ThingCategory.Item,
                         def.defName)
                         && WhitelistSettingsService.ShouldShowInWhitelistPicker(current.RideableWhitelistDefNames.Contains(def.defName)))
                 .OrderBy(def => def.LabelCap.RawText)
@@ -227,8 +227,8 @@ namespace Riding
                 .ToList();
 
             // When no candidate remains, the old selection is kept, so Add and Remove still act on
-            // it.
-            if (!candidateMounts.Contains(selectedWhitelistAnimalDefName))
+            // it; a selection picked from the whitelist below is kept too, so Remove acts on it.
+            if (!candidateMounts.Contains(selectedWhitelistAnimalDefName) && !current.RideableWhitelistDefNames.Contains(selectedWhitelistAnimalDefName))
             {
                 selectedWhitelistAnimalDefName = candidateMounts.FirstOrDefault() ?? selectedWhitelistAnimalDefName;
             }

@@ -103,15 +103,22 @@ namespace Verse
             new Rect(rect.x + margin, rect.y + margin, rect.width - 2f * margin, rect.height - 2f * margin);
     }
 
-    /// <summary>Records each label and button drawn. A button whose label equals ClickLabel
-    /// reports one click; a slider returns SliderValue once when it is set.</summary>
+    /// <summary>Records each label, button and box drawn. A button whose label equals ClickLabel
+    /// reports one click; the slider drawn after a label starting with SlideLabel returns SlideTo.</summary>
     public static class Widgets
     {
         public static readonly List<string> Drawn = new List<string>();
+        public static readonly List<Rect> Boxes = new List<Rect>();
         public static string ClickLabel;
-        public static float? SliderValue;
+        public static string SlideLabel;
+        public static float SlideTo;
+        private static string lastLabel;
 
-        public static void Label(Rect rect, string label) => Drawn.Add(label);
+        public static void Label(Rect rect, string label)
+        {
+            Drawn.Add(label);
+            lastLabel = label;
+        }
 
         public static bool ButtonText(Rect rect, string label)
         {
@@ -123,12 +130,11 @@ namespace Verse
 
         public static float HorizontalSlider(Rect rect, float value, float min, float max)
         {
-            var result = SliderValue ?? value;
-            SliderValue = null;
-            return Mathf.Clamp(result, min, max);
+            var slide = SlideLabel != null && lastLabel != null && lastLabel.StartsWith(SlideLabel);
+            return Mathf.Clamp(slide ? SlideTo : value, min, max);
         }
 
-        public static void DrawBoxSolid(Rect rect, Color color) { }
+        public static void DrawBoxSolid(Rect rect, Color color) => Boxes.Add(rect);
         public static void DrawMenuSection(Rect rect) { }
         public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect) { }
         public static void EndScrollView() { }
