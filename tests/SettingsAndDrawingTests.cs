@@ -24,6 +24,15 @@ public class SettingsAndDrawingTests
         Widgets.SlideLabel = null;
     }
 
+    private static (Map map, Pawn rider, Pawn horse) Ride()
+    {
+        var map = Host.NewGame();
+        var rider = Host.Spawn(map, "Human", 5, 5);
+        var horse = Host.Spawn(map, "Horse", 6, 5);
+        RidingGameComponent.Instance.StartRide(rider, horse);
+        return (map, rider, horse);
+    }
+
     [Fact]
     public void Job2_MountsTabControlsChangeSettings()
     {
@@ -86,10 +95,7 @@ public class SettingsAndDrawingTests
     [Fact]
     public void Job16_RiderDrawnOnMountAtTunedOffsetAndRopeFromMount()
     {
-        var map = Host.NewGame();
-        var rider = Host.Spawn(map, "Human", 5, 5);
-        var horse = Host.Spawn(map, "Horse", 10, 5);
-        RidingGameComponent.Instance.StartRide(rider, horse);
+        var (map, rider, horse) = Ride();
         var renderer = rider.Drawer.renderer;
         renderer.RenderPawnAt(rider.DrawPos);
         var before = renderer.LastDrawLoc;
@@ -114,11 +120,8 @@ public class SettingsAndDrawingTests
     [Fact]
     public void Job17_InspectTextShowsRideAndBondOnBothPawns()
     {
-        var map = Host.NewGame();
-        var rider = Host.Spawn(map, "Human", 5, 5);
-        var horse = Host.Spawn(map, "Horse", 6, 5);
+        var (_, rider, horse) = Ride();
         RidingGameComponent.Instance.TryBond(rider, horse, out _);
-        RidingGameComponent.Instance.StartRide(rider, horse);
         Assert.Contains("当前骑乘", rider.GetInspectString());
         Assert.Contains(rider.LabelShort, horse.GetInspectString());
     }
@@ -126,10 +129,7 @@ public class SettingsAndDrawingTests
     [Fact]
     public void Job19_DebugLoggingOnlyWhenEnabled()
     {
-        var map = Host.NewGame();
-        var rider = Host.Spawn(map, "Human", 5, 5);
-        var horse = Host.Spawn(map, "Horse", 6, 5);
-        RidingGameComponent.Instance.StartRide(rider, horse);
+        var (_, rider, horse) = Ride();
         Assert.Empty(Log.Lines);
 
         Data.EnableDebugLogging = true;
