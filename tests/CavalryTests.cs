@@ -124,4 +124,24 @@ public class CavalryTests
         Assert.Equal(JobDefOf_Riding.Riding_MountedCharge, raider.jobs.curJob?.def);
         Assert.Same(colonist, raider.jobs.curJob.targetA.Thing);
     }
+
+    [Fact]
+    public void ChargeImpactHitsOnlyHostilesWithSettingsFactorAndCrushesInCluster()
+    {
+        var map = Host.NewGame();
+        var rider = MountedRider(map, 10, 10);
+        var mount = Component.GetRideForRider(rider).Mount;
+        Component.SettingsData.PlayerChargeDamageMassFactor = 0.1f;
+        var friend = Host.Spawn(map, "Human", 11, 10);
+        Assert.False(MountedChargeService.TryApplyChargeImpact(rider, mount, friend, new IntVec3(9, 0, 10), new IntVec3(10, 0, 10)));
+        Assert.Equal(100, friend.HitPoints);
+
+        var enemy = Host.Spawn(map, "Human", 11, 10, Find.FactionManager.FirstHostile);
+        Assert.True(MountedChargeService.TryApplyChargeImpact(rider, mount, enemy, new IntVec3(9, 0, 10), new IntVec3(10, 0, 10), clusterChargeActive: true));
+        var damage = MountedChargeService.ResolveChargeDamage(250f, 60f, 0.1f);
+        Assert.Equal(100 - UnityEngine.Mathf.RoundToInt(damage), enemy.HitPoints);
+        Assert.True(enemy.stances.stunner.Stunned);
+        Assert.True(HasHediff(enemy, "Riding_ChargeImpact"));
+        Assert.True(HasHediff(enemy, "Riding_ChargeCrush"));
+    }
 }

@@ -1,6 +1,8 @@
 using Riding.Debug;
 using Riding.Game;
+using Riding.Rendering;
 using Riding.Rules;
+using Riding.Settings;
 using Riding.UI;
 using Xunit;
 
@@ -109,5 +111,22 @@ public class RulesTests
         Assert.Equal("当前骑乘：马\n临时使用中（主人失去操控能力）".Replace("\n", System.Environment.NewLine),
             RidingStatusFormatter.BuildRiderStatus(new RidingStatusSnapshot(null, "马", " ", true)));
         Assert.Equal("", RidingStatusFormatter.BuildRiderStatus(new RidingStatusSnapshot(null, null, null, false)));
+    }
+
+    [Fact]
+    public void AttachmentUsesFacingOffsetAndFallsBackToGeneralWhenOverrideFacingDisabled()
+    {
+        var baseline = new AttachmentBaseline("Horse", 1f, 2f, 2f, 1);
+        var general = new AttachmentTuning { EastEnabled = true, EastHorizontal = 0.3f, EastLayer = 0.1f, Forward = 0.5f };
+        var result = AttachmentCalculator.Calculate(baseline, general, new AttachmentTuning(), false);
+        Assert.Equal(0.3f, result.Horizontal);
+        Assert.Equal(0.56f + 0.5f, result.Forward, 3);
+        Assert.Equal(0.44f, result.Height, 3);
+        Assert.Equal("General", result.Source);
+
+        var fallback = AttachmentCalculator.Calculate(baseline, general, new AttachmentTuning { Forward = 1f, EastEnabled = false }, true);
+        Assert.Equal(0.3f, fallback.Horizontal);
+        Assert.Equal(0.56f + 1f, fallback.Forward, 3);
+        Assert.Equal("AnimalOverride", fallback.Source);
     }
 }
