@@ -144,4 +144,14 @@ public class CavalryTests
         Assert.True(HasHediff(enemy, "Riding_ChargeImpact"));
         Assert.True(HasHediff(enemy, "Riding_ChargeCrush"));
     }
+
+    [Fact]
+    public void Job12_WeaponChangeUpdatesCavalryChargeStateAround()
+    {
+        var map = Host.NewGame(60);
+        var riders = Enumerable.Range(0, 4).Select(i => MountedRider(map, 10 + i, 10)).ToList();
+        Assert.True(HasHediff(riders[0], "Riding_CavalryCharge"));
+        riders[3].equipment.Remove(riders[3].equipment.Primary);
+        Assert.False(HasHediff(riders[0], "Riding_CavalryCharge"));
+    }
 }

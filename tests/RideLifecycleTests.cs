@@ -86,4 +86,20 @@ public class RideLifecycleTests
         Assert.Same(horse, Component.GetRideForRider(rider)?.Mount);
         Assert.Same(rider, Component.GetRideForMount(horse)?.Rider);
     }
+
+    [Fact]
+    public void Job12_SleepIsBlockedForDraftedOwnersMountAndEndsRideOtherwise()
+    {
+        var layDown = new JobDef { defName = "LayDown", driverClass = typeof(JobDriver_Wait) };
+        var (_, rider, horse) = Riding();
+        rider.drafter.Drafted = true;
+        horse.jobs.StartJob(JobMaker.MakeJob(layDown));
+        Assert.NotEqual(layDown, horse.jobs.curJob?.def);
+        Assert.NotNull(Component.GetRideForRider(rider));
+
+        rider.drafter.Drafted = false;
+        rider.jobs.StartJob(JobMaker.MakeJob(layDown));
+        Assert.Equal(layDown, rider.jobs.curJob?.def);
+        Assert.Null(Component.GetRideForRider(rider));
+    }
 }
