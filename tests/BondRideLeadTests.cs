@@ -32,8 +32,12 @@ public class BondRideLeadTests
         Assert.Same(horse, Component.GetBondedMount(rider));
 
         var other = Host.Spawn(map, "Human", 6, 6);
-        Assert.False(Component.TryBond(other, horse, out var reason));
-        Assert.False(string.IsNullOrEmpty(reason));
+        var mare = Host.Spawn(map, "Horse", 7, 6);
+        var staleOption = Host.RightClick(other, mare.Position).First(o => o.Label == BondLabel);
+        Component.TryBond(Host.Spawn(map, "Human", 8, 8), mare, out _);
+        staleOption.Chosen();
+        Assert.Null(Component.GetBondedMount(other));
+        Assert.Single(Messages.Shown, m => m.type == MessageTypeDefOf.RejectInput);
         Assert.DoesNotContain(Host.RightClick(other, horse.Position), o => o.Label == BondLabel);
     }
 

@@ -48,6 +48,7 @@ public class CavalryTests
         Assert.True(Component.IsChargeOnCooldown(rider));
         Assert.True(Host.Gizmo(rider, ChargeLabel).disabled);
         Assert.True(rider.health.hediffSet.hediffs.Any(h => h.def.defName.StartsWith("Riding_")));
+        Assert.Contains(rider.needs.mood.thoughts.memories.Memories, m => m.def.defName == "Riding_ChargeCharge");
     }
 
     [Fact]
