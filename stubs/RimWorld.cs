@@ -239,7 +239,6 @@ namespace RimWorld
         private readonly DefMap<TrainableDef, int> steps = new DefMap<TrainableDef, int>();
         private readonly DefMap<TrainableDef, bool> wantedTrainables = new DefMap<TrainableDef, bool>();
         public Pawn_TrainingTracker(Pawn pawn) { this.pawn = pawn; }
-        public bool GetWanted(TrainableDef td) => wantedTrainables[td];
         public void SetWantedRecursive(TrainableDef td, bool checkOn) => wantedTrainables[td] = checkOn;
 
         /// <summary>One training step, or every step when complete.</summary>
@@ -271,7 +270,6 @@ namespace RimWorld
     {
         public ThoughtDef def;
         public int age;
-        public float MoodOffset => def.stages.FirstOrDefault()?.baseMoodEffect ?? 0f;
     }
 
     public class MemoryThoughtHandler

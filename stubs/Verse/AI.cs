@@ -35,7 +35,7 @@ namespace Verse.AI
     public enum JobCondition { None, Ongoing, Succeeded, Incompletable, InterruptOptional, InterruptForced, Errored, ErroredPather }
     public enum JobTag { NoTag, Misc, DraftedOrder }
     public enum LocomotionUrgency { None, Amble, Walk, Jog, Sprint }
-    public enum ToilCompleteMode { Undefined, Instant, PatherArrival, Delay, Never }
+    public enum ToilCompleteMode { Undefined, Instant, PatherArrival, Never }
 
     public class Job
     {
@@ -70,7 +70,6 @@ namespace Verse.AI
         public Action initAction;
         public Action tickAction;
         public ToilCompleteMode defaultCompleteMode = ToilCompleteMode.Instant;
-        public int defaultDuration;
     }
 
     public static class ToilMaker
@@ -81,8 +80,6 @@ namespace Verse.AI
     public static class Toils_General
     {
         public static Toil Do(Action action) => new Toil { debugName = "Do", initAction = action };
-
-        public static Toil Wait(int ticks) => new Toil { debugName = "Wait", defaultCompleteMode = ToilCompleteMode.Delay, defaultDuration = ticks };
     }
 
     public static class Toils_Goto
@@ -113,7 +110,7 @@ namespace Verse.AI
     }
 
     /// <summary>Runs the toils from MakeNewToils one after another; a toil ends when its complete
-    /// mode says so (at once, on pather arrival, after a delay) or when the driver readies the next.</summary>
+    /// mode says so (at once or on pather arrival) or when the driver readies the next.</summary>
     public abstract class JobDriver : IExposable
     {
         public Pawn pawn;
@@ -121,7 +118,6 @@ namespace Verse.AI
         private readonly List<Toil> toils = new List<Toil>();
         private readonly List<Func<bool>> failConditions = new List<Func<bool>>();
         private int curToilIndex = -1;
-        private int ticksLeftThisToil;
         public bool ended;
 
         public Toil CurToil => curToilIndex >= 0 && curToilIndex < toils.Count ? toils[curToilIndex] : null;
@@ -150,7 +146,6 @@ namespace Verse.AI
                     EndJobWith(JobCondition.Succeeded);
                     return;
                 }
-                ticksLeftThisToil = toil.defaultDuration;
                 toil.initAction?.Invoke();
                 if (ended || CurToil != toil || toil.defaultCompleteMode != ToilCompleteMode.Instant) return;
             }
@@ -164,9 +159,7 @@ namespace Verse.AI
                 EndJobWith(JobCondition.Incompletable);
                 return;
             }
-            var toil = CurToil;
-            toil?.tickAction?.Invoke();
-            if (!ended && toil == CurToil && toil?.defaultCompleteMode == ToilCompleteMode.Delay && --ticksLeftThisToil <= 0) ReadyForNextToil();
+            CurToil?.tickAction?.Invoke();
         }
 
         public void EndJobWith(JobCondition condition)
