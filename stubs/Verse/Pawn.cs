@@ -577,7 +577,7 @@ namespace Verse
             if (endCurrentJob) jobs?.EndCurrentJob(JobCondition.InterruptForced);
         }
 
-        /// <summary>Damage beyond the body's toughness (100 per body size) kills the pawn.</summary>
+        /// <summary>Damage past the pawn's hit points (100 to start) kills it.</summary>
         public override void TakeDamage(DamageInfo dinfo)
         {
             HitPoints -= Mathf.RoundToInt(dinfo.Amount);
