@@ -86,6 +86,15 @@ public class SettingsAndDrawingTests
         var reloaded = LoadedModManager.ReadModSettings<RidingSettings>(Mod.Content.PackageId, nameof(RidingMod));
         Assert.Equal(1.25f, reloaded.GlobalDefaults.EnemyChargeDamageMassFactor);
 
+        // A file written before animalOverrideFormatVersion existed gets its overrides upgraded.
+        RidingMod.Settings.GlobalDefaults.AnimalOverrides["Horse"] = new Riding.Settings.AttachmentTuning { EastHorizontal = -0.5f };
+        RidingMod.Settings.Write();
+        RidingMod.Settings.GlobalDefaults.AnimalOverrides.Remove("Horse");
+        var path = Path.Combine(LoadedModManager.ConfigFolder, $"Mod_{Mod.Content.PackageId}_{nameof(RidingMod)}.xml");
+        File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(path), "<animalOverrideFormatVersion>.*?</animalOverrideFormatVersion>", ""));
+        var horse = LoadedModManager.ReadModSettings<RidingSettings>(Mod.Content.PackageId, nameof(RidingMod)).GlobalDefaults.AnimalOverrides["Horse"];
+        Assert.Equal((-0.5f, -0.85f, 0.7f, -1.4f), (horse.EastHorizontal, horse.EastForward, horse.WestHorizontal, horse.SouthForward));
+
         RidingMod.Settings.GlobalDefaults.EnemyChargeDamageMassFactor = 1.75f;
         Host.NewGame();
         Assert.Equal(1.75f, Data.EnemyChargeDamageMassFactor);

@@ -286,7 +286,8 @@ namespace Verse
             var values = element["values"].ChildNodes.OfType<XmlElement>().Select(e => (V)Scribe.LoadItem(e, typeof(V), valueLookMode, null)).ToList();
             var result = new Dictionary<K, V>();
             for (var i = 0; i < keys.Count && i < values.Count; i++) result[keys[i]] = values[i];
-            dict = result;
+            // The later passes only re-expose the deep values; the dictionary stays as LoadingVars left it.
+            if (Scribe.mode == LoadSaveMode.LoadingVars) dict = result;
         }
 
         private static LookMode DefaultMode(Type type) =>
