@@ -74,10 +74,9 @@ public class CavalryTests
         Assert.True(HasHediff(riders[0], "Riding_CavalryFormation"));
 
         Component.EndRide(riders[1]);
-        Component.EndRide(riders[2]);
-        Component.UpdateMountedCombatStatesNow(riders[0]);
-        Assert.False(HasHediff(riders[0], "Riding_CavalryFormation"));
-        Assert.False(HasHediff(riders[1], "Riding_MountedCombat"));
+        Assert.DoesNotContain(riders[1].health.hediffSet.hediffs, h => h.def.defName.StartsWith("Riding_"));
+        Assert.False(HasHediff(riders[0], "Riding_CavalryFormation") || HasHediff(riders[2], "Riding_CavalryFormation"));
+        Assert.True(HasHediff(riders[0], "Riding_MountedCombat"));
     }
 
     [Fact]

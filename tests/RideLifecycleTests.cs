@@ -70,9 +70,14 @@ public class RideLifecycleTests
     [Fact]
     public void Job12_RiderManipulationZeroForcesDismount()
     {
-        var (_, rider, _) = Riding();
+        var (map, rider, _) = Riding();
+        // He rides in the middle of a group of three, so his dismount refreshes their formation.
+        Component.StartRide(Host.Spawn(map, "Human", 5, 5), Host.Spawn(map, "Horse", 5, 5));
+        Component.StartRide(Host.Spawn(map, "Human", 7, 5), Host.Spawn(map, "Horse", 7, 5));
+        Component.SettingsData.EnableDebugLogging = true;
         rider.health.AddHediff(new HediffDef { defName = "Test_NoHands", stages = { new HediffStage { capMods = { new PawnCapacityModifier { capacity = PawnCapacityDefOf.Manipulation, offset = -1f } } } } });
         Assert.Null(Component.GetRideForRider(rider));
+        Assert.Single(Log.Lines, l => l.Contains("RideEnd"));
     }
 
     [Fact]

@@ -9,8 +9,8 @@ namespace Riding.Game
     {
         /// <summary>
         /// Example: if the rider is attacking, the target is valid, the mount cannot reach it and
-        /// is not already attacking it, the result is PursueTarget; with reach it would be
-        /// AssistAttack.
+        /// is not already attacking it, the result is Pursue; with reach it would be
+        /// Strike.
         /// </summary>
         public static MountedMeleeAssistAction ResolveAssistAction(
             bool riderAttackingMelee,
@@ -45,7 +45,7 @@ namespace Riding.Game
         }
 
         /// <summary>
-        /// Returns true exactly when ResolveAssistAction would return AssistAttack.
+        /// Returns true exactly when ResolveAssistAction would return Strike.
         /// </summary>
         public static bool ShouldIssueAssist(
             bool riderAttackingMelee,

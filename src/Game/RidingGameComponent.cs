@@ -275,12 +275,20 @@ namespace Riding.Game
         /// <summary>
         /// With placeRiderNearMount the lifecycle service gets NotifyRideEnded; otherwise it gets
         /// NotifyRideCleanedUp. Either notice is sent only when the pawn is found as a rider with a
-        /// mount. The removal below matches the pawn as rider or mount, so passing a mount only
-        /// clears its sessions without notifying.
+        /// mount. The removal matches the pawn as rider or mount, so passing a mount only clears
+        /// its sessions without notifying. The sessions are removed before the notice, mirroring
+        /// StartRide, so nearby riders are refreshed without the ending ride.
         /// </summary>
         public void EndRide(Pawn rider, bool placeRiderNearMount = true)
         {
             var ride = GetRideForRider(rider);
+            var removedRides = rides.Where(session => session.Rider == rider || session.Mount == rider).ToList();
+            rides.RemoveAll(session => session.Rider == rider || session.Mount == rider);
+            for (var i = 0; i < removedRides.Count; i++)
+            {
+                sessionIndex.UnregisterRide(removedRides[i]);
+            }
+
             if (ride?.Mount != null)
             {
                 RidingLogger.Message("RideEnd", rider.LabelShort, ride.Mount.LabelShort, "Dismounted");
@@ -292,13 +300,6 @@ namespace Riding.Game
                 {
                     MountedLifecycleService.NotifyRideCleanedUp(rider);
                 }
-            }
-
-            var removedRides = rides.Where(session => session.Rider == rider || session.Mount == rider).ToList();
-            rides.RemoveAll(session => session.Rider == rider || session.Mount == rider);
-            for (var i = 0; i < removedRides.Count; i++)
-            {
-                sessionIndex.UnregisterRide(removedRides[i]);
             }
         }
 
