@@ -34,6 +34,7 @@ public class CavalryTests
         var rider = MountedRider(map, 5, 40);
         rider.drafter.Drafted = true;
         var enemy = Host.Spawn(map, "Human", 15, 40, Find.FactionManager.FirstHostile);
+        var enemyBeside = Host.Spawn(map, "Human", 15, 40, Find.FactionManager.FirstHostile);
         Find.Selector.SelectedPawns.Add(rider);
 
         Host.Click(rider, ChargeLabel);
@@ -45,6 +46,7 @@ public class CavalryTests
         Host.Ticks(400);
 
         Assert.True(enemy.HitPoints < 100 || enemy.Dead);
+        Assert.True(enemyBeside.HitPoints < 100 || enemyBeside.Dead);
         Assert.True(Component.IsChargeOnCooldown(rider));
         Assert.True(Host.Gizmo(rider, ChargeLabel).disabled);
         Assert.True(rider.health.hediffSet.hediffs.Any(h => h.def.defName.StartsWith("Riding_")));

@@ -118,6 +118,14 @@ public class SettingsAndDrawingTests
         renderer.RenderPawnAt(rider.DrawPos);
         Assert.NotEqual(before, renderer.LastDrawLoc);
 
+        // Seat height lifts the rider on screen (z) and leaves its draw order (y) alone.
+        var seated = renderer.LastDrawLoc;
+        tuning.Height += 0.5f;
+        Data.SetSelectedAnimalTuning(tuning);
+        renderer.RenderPawnAt(rider.DrawPos);
+        Assert.Equal(seated.y, renderer.LastDrawLoc.y, 4);
+        Assert.Equal(seated.z + 0.5f, renderer.LastDrawLoc.z, 4);
+
         var walker = Host.Spawn(map, "Human", 15, 15);
         var dog = Host.Spawn(map, "Horse", 16, 15);
         RidingGameComponent.Instance.StartLead(walker, dog);
@@ -129,10 +137,19 @@ public class SettingsAndDrawingTests
     [Fact]
     public void Job17_InspectTextShowsRideAndBondOnBothPawns()
     {
-        var (_, rider, horse) = Ride();
+        var (map, rider, horse) = Ride();
         RidingGameComponent.Instance.TryBond(rider, horse, out _);
         Assert.Contains("当前骑乘", rider.GetInspectString());
         Assert.Contains(rider.LabelShort, horse.GetInspectString());
+        Assert.DoesNotContain("临时使用中", rider.GetInspectString());
+
+        // The owner loses its hands, so another colonist rides the bonded mount only temporarily.
+        RidingGameComponent.Instance.EndRide(rider);
+        rider.health.AddHediff(new HediffDef { defName = "Test_NoHands", stages = { new HediffStage { capMods = { new PawnCapacityModifier { capacity = PawnCapacityDefOf.Manipulation, offset = -1f } } } } });
+        var other = Host.Spawn(map, "Human", 7, 5);
+        RidingGameComponent.Instance.StartRide(other, horse);
+        Assert.Contains("临时使用中", other.GetInspectString());
+        Assert.Contains("临时使用中", horse.GetInspectString());
     }
 
     [Fact]

@@ -19,10 +19,12 @@ namespace Riding.Game
             new Color(0.95f, 0.85f, 0.25f, 0.35f),
             ShaderDatabase.MetaOverlay);
 
+        // One material per preview colour, built once and reused on every frame.
+        private static readonly Dictionary<Color, Material> PreviewMatsByColor = new Dictionary<Color, Material>();
+
         /// <summary>
-        /// Nothing is drawn for a null or empty selection or an invalid cell. The material is built
-        /// on each call from the state's colour, so the lanes turn red when the charge cannot
-        /// launch.
+        /// Nothing is drawn for a null or empty selection or an invalid cell. The material is taken
+        /// from the state's colour, so the lanes turn red when the charge cannot launch.
         /// </summary>
         public static void DrawPreview(IReadOnlyList<Pawn> riders, IntVec3 targetCell)
         {
@@ -34,7 +36,11 @@ namespace Riding.Game
             MountedChargeCommandService.ChargePreviewState previewState =
                 MountedChargeCommandService.ResolvePreviewState(riders, targetCell);
             float width = previewState.Width;
-            Material previewMat = SolidColorMaterials.NewSolidColorMaterial(previewState.Color, ShaderDatabase.MetaOverlay);
+            if (!PreviewMatsByColor.TryGetValue(previewState.Color, out Material previewMat))
+            {
+                previewMat = SolidColorMaterials.NewSolidColorMaterial(previewState.Color, ShaderDatabase.MetaOverlay);
+                PreviewMatsByColor[previewState.Color] = previewMat;
+            }
 
             // Lanes use the positions of every rider passed in, while the colour and permission
             // consider only the melee-capable ones.

@@ -371,7 +371,8 @@ namespace Riding.Jobs
                     continue;
                 }
 
-                var thingsHere = cell.GetThingList(mount.Map);
+                // A copy, since a hit that kills a thing or knocks it back takes it off the live list.
+                var thingsHere = new List<Thing>(cell.GetThingList(mount.Map));
                 for (var i = 0; i < thingsHere.Count; i++)
                 {
                     var thing = thingsHere[i];
@@ -392,13 +393,16 @@ namespace Riding.Jobs
 
                     hitThingIds.Add(thing.thingIDNumber);
                     hitCount++;
-                    // On reaching the limit the path index jumps to the end and the end pause is
-                    // raised to at least the configured length, whether or not pausing is enabled;
-                    // things left in this and later cells are not touched.
+                    // On reaching the limit the path index jumps to the end and, if pausing is
+                    // enabled, the end pause is raised to at least the configured length; things
+                    // left in this and later cells are not touched.
                     if (hitCount >= hitLimit)
                     {
                         currentCellIndex = chargeCells.Count;
-                        endPauseTicksLeft = Mathf.Max(endPauseTicksLeft, MountedChargeService.ResolveChargeEndPauseTicks());
+                        if (MountedChargeService.ShouldPauseAtChargeEnd())
+                        {
+                            endPauseTicksLeft = Mathf.Max(endPauseTicksLeft, MountedChargeService.ResolveChargeEndPauseTicks());
+                        }
                         return;
                     }
                 }

@@ -45,9 +45,10 @@ public static class IncidentWorker_Raid_Patch
             }
 
             // Pairs that fail validation are skipped before their mount is added to the raid list
-            // or the ride starts.
+            // or the ride starts, and the mount is taken off the map again.
             if (!MountedRaidCavalryService.TryStartEnemyRide(pair.Rider, pair.Mount, out _))
             {
+                pair.Mount.Destroy();
                 continue;
             }
 

@@ -32,6 +32,10 @@ public static class Pawn_GetInspectString_Patch
         // ResolveChargeStatus gets null and returns null.
         Pawn statusRider = ride?.Rider == __instance ? __instance : ride?.Rider;
         string chargeStatus = ResolveChargeStatus(statusRider);
+        // A ride on a mount bonded to another pawn is temporary use, which CanUseMount allows only
+        // while that owner cannot manipulate.
+        Pawn rideOwner = ride?.Mount == null ? null : comp.GetBondedRider(ride.Mount);
+        bool temporaryUse = rideOwner != null && rideOwner != ride.Rider;
 
         string extra;
         // Rider-side summary: the bonded mount, the ridden mount and the led mount, each passed as
@@ -43,7 +47,7 @@ public static class Pawn_GetInspectString_Patch
                     mount?.LabelShort,
                     ride?.Mount?.LabelShort,
                     lead?.Mount?.LabelShort,
-                    TemporaryUse: false,
+                    TemporaryUse: temporaryUse,
                     ChargeStatus: chargeStatus));
         }
         else if (rider != null || ride?.Mount == __instance || lead?.Mount == __instance)
@@ -55,7 +59,7 @@ public static class Pawn_GetInspectString_Patch
                     rider == null ? null : "主人：" + rider.LabelShort,
                     ride?.Rider == null ? null : "骑手：" + ride.Rider.LabelShort,
                     lead?.Leader == null ? null : "牵引者：" + lead.Leader.LabelShort,
-                    TemporaryUse: false,
+                    TemporaryUse: temporaryUse,
                     ChargeStatus: chargeStatus));
         }
         else

@@ -62,12 +62,12 @@ public static class RidingDrawUtility
         var visibleApparelCount = mount.apparel?.WornApparel?.Count ?? 0;
         var apparelLayer = MountArmorCompatibilityService.ResolveAdditionalLayer(
             MountArmorCompatibilityService.HasVisibleArmor(visibleApparelCount));
-        // Height, base layer and apparel layer all add onto y, while x and z carry the rotated
-        // horizontal offset.
+        // Base layer and apparel layer add onto y, the draw order, while x and z carry the rotated
+        // horizontal offset and height raises the rider on screen along z.
         return mount.DrawPos + new Vector3(
             worldOffset.x,
-            result.Height + result.Layer + apparelLayer,
-            worldOffset.z);
+            result.Layer + apparelLayer,
+            worldOffset.z + result.Height);
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 /*
  * Chooses a lead command from a snapshot: a bonded mount always yields LeadMine, otherwise a
- * qualified target yields ForceAttack and anything else ForceMove.
+ * qualified target yields LeadTarget and anything else None.
  */
 namespace Riding.Rules
 {

@@ -101,9 +101,8 @@ public static class MountedRaidCavalryService
     }
 
     /// <summary>
-    /// Only the list's count is used, not the weight values: the index is floor(roll × count),
-    /// clamped into range. With 4 entries, a roll of 0.6 gives floor(2.4) = 2, and a roll of 1.0
-    /// gives 4, clamped to 3.
+    /// The index is the first entry whose cumulative normalized weight reaches the clamped roll.
+    /// With weights 0.645, 0.968 and 1.0, a roll of 0.6 gives 0 and a roll of 0.7 gives 1.
     /// </summary>
     public static int ResolveEnemyMountCandidateIndex(IReadOnlyList<float> normalizedWeights, float normalizedRoll)
     {
@@ -113,8 +112,13 @@ public static class MountedRaidCavalryService
         }
 
         var clampedRoll = Mathf.Clamp01(normalizedRoll);
-        var index = Mathf.FloorToInt(clampedRoll * normalizedWeights.Count);
-        return Mathf.Clamp(index, 0, normalizedWeights.Count - 1);
+        var index = 0;
+        while (index < normalizedWeights.Count - 1 && clampedRoll > normalizedWeights[index])
+        {
+            index += 1;
+        }
+
+        return index;
     }
 
     public static int ResolveMaxMountedRaiders(int totalRaiders)

@@ -1,6 +1,6 @@
 /*
  * Picks the lead-command label from a snapshot: a bonded mount gives LeadMine, otherwise a
- * qualified target gives LeadSpecific, and neither gives None.
+ * qualified target gives LeadTarget, and neither gives None.
  */
 using Verse;
 

@@ -96,7 +96,7 @@ namespace Verse
         public readonly List<Thing> AllThings = new List<Thing>();
     }
 
-    /// <summary>A square map of cells; things are found on a cell by scanning what is spawned.</summary>
+    /// <summary>A square map of cells; each cell keeps the live list of the things spawned on it.</summary>
     public class Map : IIncidentTarget
     {
         public int Tile { get; set; }
@@ -105,8 +105,10 @@ namespace Verse
         public readonly ListerThings listerThings = new ListerThings();
         public Map(int size) { Size = size; }
 
+        private readonly Dictionary<IntVec3, List<Thing>> thingGrid = new Dictionary<IntVec3, List<Thing>>();
+
         public List<Thing> ThingsAt(IntVec3 cell) =>
-            listerThings.AllThings.Concat(mapPawns.AllPawns).Where(t => t.Spawned && t.Position == cell).ToList();
+            thingGrid.TryGetValue(cell, out var things) ? things : thingGrid[cell] = new List<Thing>();
     }
 
     public static class GridsUtility

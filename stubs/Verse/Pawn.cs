@@ -107,7 +107,7 @@ namespace Verse
         public virtual IntVec3 Position
         {
             get => position;
-            set => position = value;
+            set { Map?.ThingsAt(position).Remove(this); position = value; Map?.ThingsAt(value).Add(this); }
         }
 
         public IntVec3 PositionHeld => position;
@@ -116,8 +116,10 @@ namespace Verse
 
         public virtual void SpawnSetup(Map map, IntVec3 cell)
         {
+            Map?.ThingsAt(position).Remove(this);
             position = cell;
             Map = map;
+            map.ThingsAt(cell).Add(this);
             if (this is Pawn pawn) { if (!map.mapPawns.AllPawns.Contains(pawn)) map.mapPawns.AllPawns.Add(pawn); }
             else if (!map.listerThings.AllThings.Contains(this)) map.listerThings.AllThings.Add(this);
         }
@@ -126,6 +128,7 @@ namespace Verse
         public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish)
         {
             if (Map == null) return;
+            Map.ThingsAt(position).Remove(this);
             Map.listerThings.AllThings.Remove(this);
             Map = null;
         }
