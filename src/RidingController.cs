@@ -93,7 +93,7 @@ namespace Riding
             listing.Begin(scrollRect);
 
             // Any tab value other than Mounts shows the whitelist tab.
-            if (current.SelectedSettingsTab == "Mounts")
+            if (current.SelectedSettingsTab == RidingSettingsData.CurrentTabMounts)
             {
                 DrawMountSettings(listing, current);
             }
@@ -127,8 +127,8 @@ namespace Riding
         {
             Rect left = new Rect(rect.x, rect.y, rect.width / 2f - 4f, rect.height);
             Rect right = new Rect(rect.center.x + 4f, rect.y, rect.width / 2f - 4f, rect.height);
-            DrawTabButton(left, "当前动物与调整", "Mounts", current);
-            DrawTabButton(right, "白名单设置", "Whitelist", current);
+            DrawTabButton(left, "当前动物与调整", RidingSettingsData.CurrentTabMounts, current);
+            DrawTabButton(right, "白名单设置", RidingSettingsData.CurrentTabWhitelist, current);
         }
 
         private static void DrawTabButton(Rect rect, string label, string tabKey, RidingSettingsData current)
@@ -332,9 +332,7 @@ namespace Riding
             float defaultLayer)
         {
             listing.GapLine();
-            bool value = enabled;
-            listing.CheckboxLabeled(title + "方向启用", ref value);
-            enabled = value;
+            listing.CheckboxLabeled(title + "方向启用", ref enabled);
 
             // When the facing is disabled, the sliders are hidden and the stored offsets are left
             // untouched, so re-enabling shows them as they were.
