@@ -80,8 +80,7 @@ namespace Riding.Game
                 return false;
             }
 
-            var normalized = jobDefName;
-            return normalized.Contains("LayDown") || normalized.Contains("Sleep");
+            return jobDefName.Contains("LayDown") || jobDefName.Contains("Sleep");
         }
 
         public static bool ShouldBlockSleepJobForDraftedOwner(bool ownerDrafted, bool sleepJob, bool relatedToOwner)

@@ -30,8 +30,7 @@ public static class Pawn_GetInspectString_Patch
         LeadSession lead = comp.GetLeadForLeader(__instance) ?? comp.GetLeadForMount(__instance);
         // Both partners show the charge status of the session's rider. With no ride,
         // ResolveChargeStatus gets null and returns null.
-        Pawn statusRider = ride?.Rider == __instance ? __instance : ride?.Rider;
-        string chargeStatus = ResolveChargeStatus(statusRider);
+        string chargeStatus = ResolveChargeStatus(ride?.Rider);
         // A ride on a mount bonded to another pawn is temporary use, which CanUseMount allows only
         // while that owner cannot manipulate.
         Pawn rideOwner = ride?.Mount == null ? null : comp.GetBondedRider(ride.Mount);

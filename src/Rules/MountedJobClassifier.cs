@@ -18,56 +18,55 @@ namespace Riding.Rules
                 return OrderedJobKind.Other;
             }
 
-            string normalized = defName;
-            if (normalized == "Goto" ||
-                normalized.Contains("Goto") ||
-                normalized.Contains("Follow") ||
-                normalized.Contains("Wander") ||
-                normalized.Contains("MaintainPosture"))
+            if (defName == "Goto" ||
+                defName.Contains("Goto") ||
+                defName.Contains("Follow") ||
+                defName.Contains("Wander") ||
+                defName.Contains("MaintainPosture"))
             {
                 return OrderedJobKind.Move;
             }
 
             // Order matters: a name containing both Goto and Attack is classed Move because the
             // move test runs first.
-            if (normalized.Contains("Attack") ||
-                normalized.Contains("Combat") ||
-                normalized.Contains("UseVerb"))
+            if (defName.Contains("Attack") ||
+                defName.Contains("Combat") ||
+                defName.Contains("UseVerb"))
             {
                 return OrderedJobKind.Attack;
             }
 
-            if (normalized.Contains("Haul") || normalized.Contains("Carry"))
+            if (defName.Contains("Haul") || defName.Contains("Carry"))
             {
                 return OrderedJobKind.Haul;
             }
 
-            if (normalized.Contains("LayDown") || normalized.Contains("Sleep"))
+            if (defName.Contains("LayDown") || defName.Contains("Sleep"))
             {
                 return OrderedJobKind.Sleep;
             }
 
             // Matching is ordinal and case-sensitive, so a name holding lowercase eat, such as
             // Repeat, does not hit the Eat test.
-            if (normalized.Contains("Ingest") || normalized.Contains("Eat") || normalized.Contains("Food"))
+            if (defName.Contains("Ingest") || defName.Contains("Eat") || defName.Contains("Food"))
             {
                 return OrderedJobKind.Ingest;
             }
 
-            if (normalized.Contains("Equip") || normalized.Contains("Wear") ||
-                normalized.Contains("Apparel") || normalized.Contains("Inventory"))
+            if (defName.Contains("Equip") || defName.Contains("Wear") ||
+                defName.Contains("Apparel") || defName.Contains("Inventory"))
             {
                 return OrderedJobKind.Equip;
             }
 
-            if (normalized.Contains("Tend") || normalized.Contains("Operate"))
+            if (defName.Contains("Tend") || defName.Contains("Operate"))
             {
                 return OrderedJobKind.Tend;
             }
 
             // Work is a plain substring, so any name holding it that passed every earlier test
             // lands here.
-            if (normalized.Contains("DoBill") || normalized.Contains("Work"))
+            if (defName.Contains("DoBill") || defName.Contains("Work"))
             {
                 return OrderedJobKind.Work;
             }
