@@ -15,8 +15,8 @@ namespace Riding.Game
                 try
                 {
                     var baseTip = base.TipStringExtra ?? string.Empty;
-                    var substituteTip = MountedCombatStateService.BuildChargeCrushTipExtra();
-                    return baseTip.NullOrEmpty() ? substituteTip : baseTip + "\n" + substituteTip;
+                    var crushTip = MountedCombatStateService.BuildChargeCrushTipExtra();
+                    return baseTip.NullOrEmpty() ? crushTip : baseTip + "\n" + crushTip;
                 }
                 catch
                 {

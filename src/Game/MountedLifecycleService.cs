@@ -230,11 +230,11 @@ namespace Riding.Game
                 // Mirroring is decided from the rider's current job, even when the changed pawn is
                 // the mount. The enemy charge check below uses the new job instead.
                 OrderedJobKind kind = MountedJobClassifier.ClassifyJobDefName(rider.jobs?.curJob?.def?.defName);
-                bool riderSelfMeleeDuringMountedJob = rider.jobs?.curJob?.def == JobDefOf.AttackMelee;
+                bool isMeleeAttackJob = rider.jobs?.curJob?.def == JobDefOf.AttackMelee;
                 if (MountedCommandService.ShouldMirrorMountedJob(
                     rider.IsColonistPlayerControlled,
                     kind,
-                    riderSelfMeleeDuringMountedJob))
+                    isMeleeAttackJob))
                 {
                     component.TryMirrorMountedOrderNow(rider, mount);
                 }

@@ -46,9 +46,9 @@ namespace Riding.Game
                 TraverseParms.For(rider, Danger.Deadly),
                 cell => cell.Standable(mount.Map),
                 null,
-                out IntVec3 cellForItem))
+                out IntVec3 nearbyCell))
             {
-                rider.Position = cellForItem;
+                rider.Position = nearbyCell;
                 rider.Notify_Teleported(false, true);
             }
         }

@@ -222,8 +222,8 @@ namespace Riding.Game
         /// </summary>
         public void StartRide(Pawn rider, Pawn mount)
         {
-            var mapParticipantOccupied = GetRideForMount(mount);
-            if (mapParticipantOccupied?.Rider != null && mapParticipantOccupied.Rider != rider)
+            var existingMountRide = GetRideForMount(mount);
+            if (existingMountRide?.Rider != null && existingMountRide.Rider != rider)
             {
                 RidingLogger.Message("RideRejected", rider.LabelShort, mount.LabelShort, "Rejected", "MountAlreadyOccupied");
                 return;

@@ -168,13 +168,13 @@ namespace Riding.Game
                     return false;
                 }
 
-                var modCaravanRideable = CaravanRideableUtility.IsCaravanRideable(mount);
-                var modWhitelisted = RidingMod.Settings.Data.IsWhitelistedRideable(mount.def.defName);
-                var modRaceProps = mount.RaceProps;
+                var isCaravanRideable = CaravanRideableUtility.IsCaravanRideable(mount);
+                var isWhitelisted = RidingMod.Settings.Data.IsWhitelistedRideable(mount.def.defName);
+                var raceProps = mount.RaceProps;
                 if (mount.Faction == Faction.OfPlayer
-                    && modWhitelisted
-                    && modRaceProps != null
-                    && (!modRaceProps.Animal || modRaceProps.IsMechanoid)
+                    && isWhitelisted
+                    && raceProps != null
+                    && (!raceProps.Animal || raceProps.IsMechanoid)
                     && !mount.Dead
                     && !mount.Downed)
                 {
@@ -182,12 +182,12 @@ namespace Riding.Game
                     return true;
                 }
 
-                var modIsRideableSource = RideWhitelistService.IsRideableSource(modCaravanRideable, modWhitelisted);
+                var isRideableSource = RideWhitelistService.IsRideableSource(isCaravanRideable, isWhitelisted);
                 reason = ResolveMountQualificationReason(
                     mount.Faction == Faction.OfPlayer,
-                    modRaceProps?.Animal == true,
+                    raceProps?.Animal == true,
                     mount.training != null,
-                    modIsRideableSource,
+                    isRideableSource,
                     mount.Dead,
                     mount.Downed,
                     mount.training == null ? 0 : GetTrainableSteps(mount.training, TrainableDefOf.Tameness),
