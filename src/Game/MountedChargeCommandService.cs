@@ -27,65 +27,7 @@ namespace Riding.Game
         /// the flag, the width and the colour all match. ToString prints them as
         /// "ChargePreviewState { Allowed = ..., Width = ..., Color = ... }".
         /// </summary>
-        public readonly struct ChargePreviewState : IEquatable<ChargePreviewState>
-        {
-            public ChargePreviewState(bool Allowed, float Width, Color Color)
-            {
-                this.Allowed = Allowed;
-                this.Width = Width;
-                this.Color = Color;
-            }
-
-            public bool Allowed { get; init; }
-            public float Width { get; init; }
-            public Color Color { get; init; }
-
-            public override string ToString()
-            {
-                System.Text.StringBuilder builder = new System.Text.StringBuilder();
-                builder.Append("ChargePreviewState");
-                builder.Append(" { ");
-                if (PrintMembers(builder))
-                    builder.Append(' ');
-                builder.Append('}');
-                return builder.ToString();
-            }
-
-            private bool PrintMembers(System.Text.StringBuilder builder)
-            {
-                builder.Append("Allowed = ");
-                builder.Append(Allowed.ToString());
-                builder.Append(", Width = ");
-                builder.Append(Width.ToString());
-                builder.Append(", Color = ");
-                builder.Append(Color.ToString());
-                return true;
-            }
-
-            public static bool operator !=(ChargePreviewState left, ChargePreviewState right) => !(left == right);
-
-            public static bool operator ==(ChargePreviewState left, ChargePreviewState right) => left.Equals(right);
-
-            /// <summary>
-            /// Combines the three field hashes by multiply-and-add with a fixed multiplier; in the
-            /// default unchecked context any overflow wraps around.
-            /// </summary>
-            public override int GetHashCode() => (System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(Allowed) * -1521134295 + System.Collections.Generic.EqualityComparer<float>.Default.GetHashCode(Width)) * -1521134295 + System.Collections.Generic.EqualityComparer<Color>.Default.GetHashCode(Color);
-
-            public override bool Equals(object obj) => obj is ChargePreviewState && Equals((ChargePreviewState)obj);
-
-            public bool Equals(ChargePreviewState other) => System.Collections.Generic.EqualityComparer<bool>.Default.Equals(Allowed, other.Allowed) && System.Collections.Generic.EqualityComparer<float>.Default.Equals(Width, other.Width) && System.Collections.Generic.EqualityComparer<Color>.Default.Equals(Color, other.Color);
-
-            /// <summary>
-            /// Lets callers unpack a state as var (allowed, width, color) = state.
-            /// </summary>
-            public void Deconstruct(out bool Allowed, out float Width, out Color Color)
-            {
-                Allowed = this.Allowed;
-                Width = this.Width;
-                Color = this.Color;
-            }
-        }
+        public readonly record struct ChargePreviewState(bool Allowed, float Width, Color Color);
 
         /// <summary>
         /// Returns 0 for every index, so every charge job gets count 0 and the whole group starts
