@@ -263,7 +263,7 @@ namespace Riding.Game
                 rawPath = rawPath.GetRange(0, maxCells);
             }
 
-            float normalizedDistance = Mathf.Clamp01(origin.DistanceTo(target) / 100f);
+            float normalizedDistance = Mathf.Clamp01(origin.DistanceTo(target) / MaximumChargeDistance);
             return new ChargePreview(rawPath, normalizedDistance);
         }
 
