@@ -44,10 +44,9 @@ namespace Riding.Game
                 activeTokens = new Dictionary<object, int>();
             }
 
-            int currentCount;
             // TryGetValue leaves currentCount at 0 when the token is absent, so the first entry
             // stores 1 and a nested entry stores 2.
-            activeTokens.TryGetValue(token, out currentCount);
+            activeTokens.TryGetValue(token, out int currentCount);
             activeTokens[token] = currentCount + 1;
 
             try
